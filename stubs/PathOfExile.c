@@ -38,7 +38,8 @@ int main(int argc, char **argv) {
     if (event.type == MapNotify) {
       XSetInputFocus(display, window, RevertToParent, CurrentTime);
     } else if (event.type == FocusIn && !ready) {
-      ready = puts("ready");
+      puts("ready");
+      ready = 1;
     } else if (event.type == MotionNotify) {
       printf("hover %d %d\n", event.xmotion.x, event.xmotion.y);
     } else if (event.type == KeyPress) {
