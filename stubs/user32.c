@@ -25,6 +25,7 @@ static const struct { int virtual_key; KeySym keys[2]; } virtual_keys[] = {
 
 static Display *display;
 static Window root;
+static Atom clipboard;
 static int fixes_event = -1;
 static uint32_t clipboard_changes;
 
@@ -34,6 +35,7 @@ static int ignore_error(Display *display, XErrorEvent *error) { return 0; }
 static int open_display(void) {
   if (!display && (display = XOpenDisplay(NULL))) {
     root = DefaultRootWindow(display);
+    clipboard = XInternAtom(display, "CLIPBOARD", False);
     XSetErrorHandler(ignore_error);
   }
   return display != NULL;
@@ -144,8 +146,7 @@ uint32_t GetClipboardSequenceNumber(void) {
   if (!open_display()) return 0;
   if (fixes_event < 0) {
     if (!XFixesQueryExtension(display, &fixes_event, &error)) return 0;
-    XFixesSelectSelectionInput(display, root, XInternAtom(display, "CLIPBOARD", False),
-      XFixesSetSelectionOwnerNotifyMask);
+    XFixesSelectSelectionInput(display, root, clipboard, XFixesSetSelectionOwnerNotifyMask);
   }
   XSync(display, False);
   while (XPending(display)) {
@@ -157,6 +158,5 @@ uint32_t GetClipboardSequenceNumber(void) {
 
 /* Whether the CLIPBOARD selection has an owner: the game only ever puts text there. */
 int IsClipboardFormatAvailable(uint32_t format) {
-  return open_display()
-    && XGetSelectionOwner(display, XInternAtom(display, "CLIPBOARD", False)) != None;
+  return open_display() && XGetSelectionOwner(display, clipboard) != None;
 }
