@@ -47,11 +47,11 @@ internal static class CopyItem {
     }
     var game = GetForegroundWindow();
     if (!IsGame(game)) return OutsideGame;
-    var released = Stopwatch.StartNew();
+    var waited = Stopwatch.StartNew();
     // Wait for the user's own copy keys to come up, or they would combine with the injected ones.
     // Give up after 1200 ms or when focus leaves the game.
     while (CopyKeysHeld()) {
-      if (GetForegroundWindow() != game || released.ElapsedMilliseconds >= 1200) {
+      if (GetForegroundWindow() != game || waited.ElapsedMilliseconds >= 1200) {
         return CopyFailed;
       }
       Thread.Sleep(10);
