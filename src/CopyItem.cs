@@ -72,10 +72,10 @@ internal static class CopyItem {
     // still be over the game.
     var moved = new Point { X = cursor.X + 1, Y = cursor.Y };
     if (WindowAt(moved) != game || !SetCursorPos(moved.X, moved.Y)) return;
-    Point restored;
+    Point current;
     // Move the cursor back only if it is still where it was put, so a user move in between is
     // kept.
-    if (GetCursorPos(out restored) && restored.X == moved.X && restored.Y == moved.Y)
+    if (GetCursorPos(out current) && current.X == moved.X && current.Y == moved.Y)
       SetCursorPos(cursor.X, cursor.Y);
     Thread.Sleep(50);
   }
