@@ -108,7 +108,7 @@ internal static class CopyItem {
     var cKeyDown = false;
     try {
       sent = Send(modifiers);
-      if (sent != (uint)modifiers.Length) return false;
+      if (sent != modifiers.Length) return false;
       Thread.Sleep(50);
       if (GetForegroundWindow() != game) return false;
       cKeyDown = Send(Key(C, false)) == 1;
